@@ -727,7 +727,7 @@ namespace BugReport
 
         private void GetSelectedLanguageFromWindowRegistry()
         {
-            ChangeToSelectedLanguage(cSelectLanguageCYREVIA.GetRegistryLanguage("English"));
+            ChangeToSelectedLanguage(CYREVIAInstallationRegistry.GetRegistryLanguage("English"));
         }
         #endregion
 
@@ -908,7 +908,7 @@ namespace BugReport
             this.tableLayoutPanel1.ColumnStyles.Add(new ColumnStyle());
             this.tableLayoutPanel1.Controls.Add(this.linkViewData, 0, 1);
             this.tableLayoutPanel1.Controls.Add(this.lblLowerDesc, 0, 0);
-            this.tableLayoutPanel1.Controls.Add(this.label2, 1, 2);
+            this.tableLayoutPanel1.Controls.Add(this.label2, 0, 2);
             this.tableLayoutPanel1.Controls.Add(this.label1, 1, 1);
             this.tableLayoutPanel1.Location = new Point(3, 3);
             this.tableLayoutPanel1.Name = "tableLayoutPanel1";

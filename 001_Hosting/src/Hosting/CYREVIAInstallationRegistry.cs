@@ -133,11 +133,9 @@ namespace Hosting
                     {
                         string path = cConvertType.Value<string>(tmpVal.ToString());
 
-                        // Only the stored path is upper-cased, so this match relies on
-                        // GetParentDir already returning an upper-case path; an entry written with
-                        // different casing is still found, but a trailing separator difference is
-                        // not.
-                        if ((path != null) && (cGlobals.GetParentDir() == path.ToUpper()))
+                        // The match ignores case, so an entry written with different casing is
+                        // still found, but a trailing separator difference is not.
+                        if ((path != null) && (0 == string.Compare(cGlobals.GetParentDir(), path, true)))
                         {
                             listOfRelevantCYREVIASubkeys.Add(s);
 

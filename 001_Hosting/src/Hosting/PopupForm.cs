@@ -141,7 +141,7 @@ namespace Hosting
 
                 // (conditional) text content
                 btn.Name = translateText ? cGlobals.Capitalize(englishName) : englishName;
-                btn.Text = translateText ? cLocalization.ExchangeWords(cGlobals.Capitalize(englishDisplayText), true) : englishDisplayText;
+                btn.Text = translateText ? cLocalization.ExchangeWords(cGlobals.Capitalize(englishDisplayText)) : englishDisplayText;
 
                 // widths = 140
                 btn.Size = new Size(140, buttonNextButtonOffsetY);

@@ -31,7 +31,7 @@ namespace Hosting
 				f.FormBorderStyle = FormBorderStyle.None;
 				f.BackgroundImage = bmp;
 				GraphicsPath gp = CalculateControlGraphicsPath(bmp);
-				f.Region = new Region(gp);
+				f.Region = new System.Drawing.Region(gp);
 			}
 			else if (ctl is Button)
 			{
@@ -40,7 +40,7 @@ namespace Hosting
 				b.Text = "";
 				b.BackgroundImage = bmp;
 				GraphicsPath gp = CalculateControlGraphicsPath(bmp);
-				b.Region = new Region(gp);
+				b.Region = new System.Drawing.Region(gp);
 			}
 		}
 

@@ -48,6 +48,14 @@ namespace Hosting
                 }
             }
 
+            // Only the launcher starts a fresh log: another program in its folder (BugReport)
+            // appends, or it would move away the log it is asked to send.
+            if (cGlobals.APPLICATION_NAME != Path.GetFileName(cGlobals.LAUNCHER_FILE_NAME))
+            {
+                Open(true);
+                return;
+            }
+
             Open(false);
             WriteDiagnoseMessages();
         }

@@ -17,7 +17,7 @@ namespace TPIManager
         
         public ThirdParyInstallerManager(string tpiPath)
         {
-            String tpiConfigFile = tpiPath + "\\TPI.XML";
+            String tpiConfigFile = tpiPath + System.IO.Path.DirectorySeparatorChar + "TPI.XML";
             m_installers = new Dictionary<string, string>();
             LoadInstallerDictionary(tpiConfigFile);            
             // Set after loading, so a malformed or missing config throws from the constructor.
@@ -54,7 +54,7 @@ namespace TPIManager
                 {
                     // A plug-in that fails to load yields null and is skipped without a skipped
                     // event.
-                    IThirdPartyInstaller thirdPartyInstaller = LoadFromDLL(m_tpiPath + "\\" + installer.Key);
+                    IThirdPartyInstaller thirdPartyInstaller = LoadFromDLL(m_tpiPath + System.IO.Path.DirectorySeparatorChar + installer.Key);
 
                     if (thirdPartyInstaller != null)
                     {
@@ -72,7 +72,7 @@ namespace TPIManager
                                 thirdPartyInstaller.InstallationFinished += OnInstallationFinished;
                                 thirdPartyInstaller.InstallationError += OnInstallationError;
                                                                 
-                                thirdPartyInstaller.Install(m_tpiPath + "\\" + installer.Value);
+                                thirdPartyInstaller.Install(m_tpiPath + System.IO.Path.DirectorySeparatorChar + installer.Value);
                             }
                             else
                             {
