@@ -1,0 +1,116 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using BugReport;
+using Hosting;
+using ICSharpCode.SharpZipLib.Zip;
+using Xunit;
+
+namespace CYREVIA.Tests
+{
+    /// <summary>
+    /// The error reporter, BugReport.exe, as its Program.Main builds frmReport.
+    /// </summary>
+    public class ReporterTests
+    {
+        static string Log()
+        {
+            string s = H.NewDir("crash") + "/crash.log";
+            File.WriteAllText(s, "start\n=== Critical error: ===\nat Game.Crash()\nat Game.Main()\n");
+            return s;
+        }
+
+        static T Control<T>(Form f, string sName)
+        {
+            return H.Field<T>(f, sName);
+        }
+
+        [Fact]
+        public void R1_ReportIsZippedAndPosted()
+        {
+            H.UseLocalization("BugReport");
+            CYREVIAInstallationRegistry.SetRegistryLanguage("English", "English");
+            string sStore = H.NewDir("reports"), sLog = Log();
+            int nPort = H.FreePort();
+            Process server = H.Server("reportserver/reportserver.py", "--store " + sStore, nPort);
+            H.Ui(() => H.Call(typeof(frmReport).Assembly.GetType("BugReport.Program"), "Main", (object)new[] {
+                "-url", "http://127.0.0.1:" + nPort + "/report", "-type", "crash", "-summary", "it crashed", "-log", sLog, "-quiet" }));
+            H.Stop(server);
+            string sReport = Path.Combine(sStore, "1");
+            Assert.Equal("crash", File.ReadAllText(Path.Combine(sReport, "type.txt")));
+            Assert.Equal("it crashed", File.ReadAllText(Path.Combine(sReport, "summary.txt")));
+            Assert.Equal("CYREVIA", File.ReadAllText(Path.Combine(sReport, "reporter.txt")));
+            using (ZipFile zip = new ZipFile(Path.Combine(sReport, "report.zip")))
+            {
+                Assert.Equal("crash.log", zip[0].Name);
+            }
+        }
+
+        [Fact]
+        public void R3_R5_DetailWindowListsFilesAndCallstack()
+        {
+            H.UseLocalization("BugReport");
+            string sLog = Log(), sExtra = Path.Combine(Path.GetDirectoryName(sLog), "extra.txt");
+            File.WriteAllText(sExtra, "x");
+            H.Ui(() =>
+            {
+                frmReport f = new frmReport(new[] { "-url", "http://127.0.0.1:1/r", "-type", "crash", "-summary", "s", "-file", sExtra, "-log", sLog });
+                Assert.Contains("at Game.Crash()", Control<TextBox>(f, "txtError").Text);
+                frmDetail d = H.Field<frmDetail>(f, "frmDetailView");
+                Assert.Equal(new[] { sExtra, sLog }, H.Field<ListBox>(d, "lstFiles").Items.Cast<string>());
+                Assert.Equal("at Game.Crash()\r\nat Game.Main()\r\n", H.Field<TextBox>(d, "txtCallstack").Text);
+            });
+        }
+
+        [Fact]
+        public void R6_MissingUrlEndsWithExitCode1()
+        {
+            ProcessStartInfo psi = new ProcessStartInfo("mono", Path.Combine(H.Out, "BugReport.exe") + " -type crash -summary s -quiet");
+            psi.UseShellExecute = false;
+            psi.WorkingDirectory = H.NewDir("r6");
+            Process p = Process.Start(psi);
+            Assert.True(p.WaitForExit(60000));
+            Assert.Equal(1, p.ExitCode);
+            Assert.Contains("Message: Invalid command line parameters.", File.ReadAllText(Path.Combine(psi.WorkingDirectory, "CrashReport.log")));
+        }
+
+        [Fact]
+        public void R7_TextsInTheInstallationLanguage()
+        {
+            H.UseLocalization("BugReport");
+            CYREVIAInstallationRegistry.SetRegistryLanguage("English", "French");
+            try
+            {
+                H.Ui(() =>
+                {
+                    frmReport f = new frmReport(new[] { "-url", "http://127.0.0.1:1/r", "-type", "crash", "-summary", "s" });
+                    Assert.Equal("&Envoyer", Control<Button>(f, "cmdSend").Text);
+                    Assert.Equal("Cliquez ici", Control<LinkLabel>(f, "linkViewData").Text);
+                    Assert.Equal("Fermer", H.Field<Button>(H.Field<frmDetail>(f, "frmDetailView"), "btnClose").Text);
+                });
+            }
+            finally
+            {
+                CYREVIAInstallationRegistry.SetRegistryLanguage("English", "English");
+            }
+        }
+
+        [Fact]
+        public void R8_PlayerAndDeveloperBuilds()
+        {
+            H.UseLocalization("BugReport");
+            CYREVIAInstallationRegistry.SetRegistryLanguage("English", "English");
+            H.Ui(() =>
+            {
+                frmReport user = new frmReport(new[] { "-url", "u", "-type", "crash", "-summary", "s", "-user", "-errorcode", "42" });
+                Assert.True(Control<SplitContainer>(user, "Split2").Panel1Collapsed);
+                Assert.DoesNotContain("ERROR CODE", Control<Label>(user, "lblTitle").Text);
+                frmReport developer = new frmReport(new[] { "-url", "u", "-type", "crash", "-summary", "s", "-errorcode", "42" });
+                Assert.False(Control<SplitContainer>(developer, "Split2").Panel1Collapsed);
+                Assert.Equal("ERROR CODE: 42", Control<Label>(developer, "lblTitle").Text);
+            });
+        }
+    }
+}
