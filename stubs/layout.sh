@@ -18,12 +18,7 @@ rm -rf "$game" "$RUN/patchdata"
 mkdir -p "$game/Launcher" "$game/Binaries" "$game/TPI"
 cp -r "$top/001_Hosting/bin/Debug/net48/." "$top/002_BugReport/bin/Debug/net48/." "$game/Launcher/"
 cc -shared -fPIC -o "$game/Launcher/libuser32.dll.so" "$top/stubs/win32/win32.c"
-python3 - "$game/Launcher/CYREVIALauncher.exe.config" "$top/stubs/win32/CYREVIALauncher.exe.config" <<'PY'
-import sys, re
-cfg, stub = open(sys.argv[1]).read(), open(sys.argv[2]).read()
-maps = "\n".join(re.findall(r'  <dllmap[^>]*/>', stub))
-open(sys.argv[1], 'w').write(cfg.replace('<configuration>', '<configuration>\n' + maps, 1))
-PY
+python3 "$top/stubs/win32/dllmap.py" "$game/Launcher/CYREVIALauncher.exe.config"
 cat > "$game/Launcher/Environment.xml" <<XML
 <?xml version="1.0" encoding="utf-8"?>
 <Launcher>

@@ -75,7 +75,7 @@ namespace CYREVIA.Tests
         }
 
         [Fact]
-        public void L7_LanguageChoiceChangesTextsAndRegistry()
+        public void L7_L9_LanguageChoiceChangesTextsRegistryAndNotes()
         {
             Process server = Setup();
             CYREVIAInstallationRegistry.SetRegistryLanguage("English", "English");
@@ -97,6 +97,7 @@ namespace CYREVIA.Tests
                 main.Close();
             });
             H.Stop(server);
+            Assert.Contains("Release notes: " + cPatcherSettings.PatchURL + "/notes/fr-FR.html", H.LauncherLog());
             Assert.Equal("French", CYREVIAInstallationRegistry.GetRegistryLanguage("English"));
             Assert.Equal(1036u, cPatcherSettings.Language.ToInt());
             CYREVIAInstallationRegistry.SetRegistryLanguage("English", "English");

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
 using BugReport;
 using Hosting;
@@ -28,7 +29,7 @@ namespace CYREVIA.Tests
         }
 
         [Fact]
-        public void R1_ReportIsZippedAndPosted()
+        public void R1_R4_QuietReportIsZippedAndPosted()
         {
             H.UseLocalization("BugReport");
             CYREVIAInstallationRegistry.SetRegistryLanguage("English", "English");
@@ -111,6 +112,38 @@ namespace CYREVIA.Tests
                 Assert.False(Control<SplitContainer>(developer, "Split2").Panel1Collapsed);
                 Assert.Equal("ERROR CODE: 42", Control<Label>(developer, "lblTitle").Text);
             });
+        }
+
+        [Fact]
+        public void R2_DontSendSendsNothing()
+        {
+            H.UseLocalization("BugReport");
+            string sStore = H.NewDir("reports");
+            int nPort = H.FreePort();
+            Process server = H.Server("reportserver/reportserver.py", "--store " + sStore, nPort);
+            H.Ui(() =>
+            {
+                frmReport f = new frmReport(new[] { "-url", "http://127.0.0.1:" + nPort + "/report", "-type", "crash", "-summary", "s" });
+                f.Show();
+                H.Call(f, "cmdNoSend_Click", null, EventArgs.Empty);
+                H.Pump(() => !f.Visible, "the window to close");
+            });
+            Thread.Sleep(500);
+            H.Stop(server);
+            Assert.Empty(Directory.GetDirectories(sStore));
+        }
+
+        [Fact]
+        public void R9_DxdiagMissingIsWarnedAndLeftOut()
+        {
+            H.UseLocalization("BugReport");
+            string sCrashLog = Path.Combine(H.Out, "CrashReport.log");
+            H.Ui(() =>
+            {
+                frmReport f = new frmReport(new[] { "-url", "u", "-type", "crash", "-summary", "s", "-dxdiag", "-quiet" });
+                Assert.Empty(H.Field<System.Collections.Generic.List<string>>(f, "Attachments"));
+            });
+            Assert.Contains("Message: Unable to run dxdiag.exe.", File.ReadAllText(sCrashLog));
         }
     }
 }
