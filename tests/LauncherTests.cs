@@ -182,5 +182,30 @@ namespace CYREVIA.Tests
                 cPatcherSettings.m_sCrashReportURL = "";
             }
         }
+
+        [Fact]
+        public void L16_StartChecksLetThisUserThroughToTheWindow()
+        {
+            Type program = typeof(cMain).Assembly.GetType("Hosting.Program");
+            // An unknown first argument ends the launcher before any check.
+            H.Ui(() => H.Call(program, "Main", (object)new[] { "-unknown" }));
+            Assert.Empty(Application.OpenForms.OfType<cMain>());
+
+            Process server = Setup();
+            CYREVIAInstallationRegistry.SetRegistryRegion(NA);
+            Thread closer = new Thread(() =>
+            {
+                cMain main = null;
+                SpinWait.SpinUntil(() => null != (main = Application.OpenForms.OfType<cMain>().FirstOrDefault()) && main.IsHandleCreated, 60000);
+                SpinWait.SpinUntil(() => H.Field<bool>(main, "m_bStartEnabled"), 60000);
+                main.Invoke(new Action(main.Close));
+            });
+            closer.Start();
+            H.Ui(() => H.Call(program, "Main", (object)new string[0]));
+            closer.Join();
+            H.Stop(server);
+            cLog.Open(true);
+            Assert.Contains("Client update completed: ''", H.LauncherLog());
+        }
     }
 }
