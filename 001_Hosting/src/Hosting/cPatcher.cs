@@ -391,8 +391,8 @@ namespace Hosting
 
                 UpdateStatus(etStatusCode.PROGRESS_RESET, "");
 
-                TreatUnrealCacheFile(Path.Combine(m_sRootDirname, "CYREVIAGame", "Content", "LocalShaderCache-PC-D3D-SM2.upk"), Path.Combine(m_sRootDirname, "CYREVIAGame", "Content", "LocalShaderCache-PC-D3D-SM2.upkf"));
-                TreatUnrealCacheFile(Path.Combine(m_sRootDirname, "CYREVIAGame", "Content", "LocalShaderCache-PC-D3D-SM3.upk"), Path.Combine(m_sRootDirname, "CYREVIAGame", "Content", "LocalShaderCache-PC-D3D-SM3.upkf"));
+                TreatUnrealCacheFile(m_sRootDirname + Path.DirectorySeparatorChar + "CYREVIAGame" + Path.DirectorySeparatorChar + "Content" + Path.DirectorySeparatorChar + "LocalShaderCache-PC-D3D-SM2.upk", m_sRootDirname + Path.DirectorySeparatorChar + "CYREVIAGame" + Path.DirectorySeparatorChar + "Content" + Path.DirectorySeparatorChar + "LocalShaderCache-PC-D3D-SM2.upkf");
+                TreatUnrealCacheFile(m_sRootDirname + Path.DirectorySeparatorChar + "CYREVIAGame" + Path.DirectorySeparatorChar + "Content" + Path.DirectorySeparatorChar + "LocalShaderCache-PC-D3D-SM3.upk", m_sRootDirname + Path.DirectorySeparatorChar + "CYREVIAGame" + Path.DirectorySeparatorChar + "Content" + Path.DirectorySeparatorChar + "LocalShaderCache-PC-D3D-SM3.upkf");
 
                 // A full local scan runs when the local manifest cannot be loaded, and also on
                 // repair, where the scan is forced even if the manifest loads.
