@@ -250,5 +250,75 @@ namespace CYREVIA.Tests
                 H.Stop(server);
             }
         }
+
+        /// <summary>
+        /// A server whose first answer comes after the launcher's HttpTimeout.
+        /// </summary>
+        static System.Net.HttpListener SlowOnce(string sVersionFile)
+        {
+            int nPort = H.FreePort();
+            System.Net.HttpListener l = new System.Net.HttpListener();
+            l.Prefixes.Add("http://127.0.0.1:" + nPort + "/");
+            l.Start();
+            cPatcherSettings.PatchURL = "http://127.0.0.1:" + nPort;
+            new Thread(() =>
+            {
+                for (int n = 0; ; ++n)
+                {
+                    System.Net.HttpListenerContext c;
+                    try
+                    {
+                        c = l.GetContext();
+                    }
+                    catch (Exception)
+                    {
+                        return;
+                    }
+                    {
+                        int nDelay = 0 == n ? 1500 : 0;
+                        ThreadPool.QueueUserWorkItem(_ =>
+                        {
+                            try
+                            {
+                                Thread.Sleep(nDelay);
+                                byte[] ab = Encoding.UTF8.GetBytes(sVersionFile);
+                                c.Response.OutputStream.Write(ab, 0, ab.Length);
+                                c.Response.Close();
+                            }
+                            catch (Exception) { }
+                        });
+                    }
+                }
+            }) { IsBackground = true }.Start();
+            return l;
+        }
+
+        [Fact]
+        public void Errors_TimedOutRequestIsTriedAgainUpToHttpMaxAttempts()
+        {
+            int nTimeout = cPatcherSettings.m_nHttpTimeout, nAttempts = cPatcherSettings.m_nHttpMaxAttempts;
+            string sVersionFile = "<Patches><Launcher Version=\"1.0.0.1\" Signature=\"0\" /></Patches>";
+            try
+            {
+                cPatcherSettings.m_nHttpTimeout = 500;
+                foreach (int n in new[] { 2, 1 })
+                {
+                    cPatcherSettings.m_nHttpMaxAttempts = n;
+                    System.Net.HttpListener l = SlowOnce(sVersionFile);
+                    cStats.CreatePatcherStats();
+                    cPatcher p = new cPatcher();
+                    p.Init(new Recorder().Handler, H.NewDir("game"));
+                    p.InitializeThread(out p.m_dlPatcher, "Launcher", "Launcher", "LauncherFiles.xml", cGlobals.aPatcherDirectories, false);
+                    Assert.Equal(2 == n, p.m_dlPatcher.DownloadVersionFile());
+                    Assert.Equal(2 == n ? "1" : "0", cStats.GetStats("Launcher").m_dicHTTP[cStats.etHttp.TIME_OUTS_COUNT]);
+                    l.Close();
+                }
+            }
+            finally
+            {
+                cPatcherSettings.m_nHttpTimeout = nTimeout;
+                cPatcherSettings.m_nHttpMaxAttempts = nAttempts;
+            }
+        }
     }
 }

@@ -111,7 +111,11 @@ namespace CYREVIA.Tests
                 frmReport developer = new frmReport(new[] { "-url", "u", "-type", "crash", "-summary", "s", "-errorcode", "42" });
                 Assert.False(Control<SplitContainer>(developer, "Split2").Panel1Collapsed);
                 Assert.Equal("ERROR CODE: 42", Control<Label>(developer, "lblTitle").Text);
+                new frmReport(new[] { "-url", "u", "-type", "crash", "-summary", "no app log", "-disableapplog" });
             });
+            string sLog = File.ReadAllText(Path.Combine(H.Out, "CrashReport.log"));
+            Assert.Contains("Summary:           s", sLog);
+            Assert.DoesNotContain("Summary:           no app log", sLog);
         }
 
         [Fact]
