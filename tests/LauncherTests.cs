@@ -171,7 +171,7 @@ namespace CYREVIA.Tests
             cLog.Error("something broke");
             try
             {
-                Assert.True(SpinWait.SpinUntil(() => File.Exists(sCrashLog) && File.ReadAllText(sCrashLog).Contains("Type:              error"), 60000));
+                Assert.True(SpinWait.SpinUntil(() => File.Exists(sCrashLog) && File.ReadAllText(sCrashLog).Contains("Type:              error") && File.ReadAllText(sCrashLog).Contains("User build:"), 60000));
                 string sReporter = File.ReadAllText(sCrashLog);
                 Assert.Contains("[CYREVIA Launcher] something broke", sReporter);
                 Assert.Contains(Path.Combine(H.Out, "launcher.log"), sReporter);

@@ -274,20 +274,18 @@ namespace CYREVIA.Tests
                     {
                         return;
                     }
+                    int nDelay = 0 == n ? 1500 : 0;
+                    ThreadPool.QueueUserWorkItem(_ =>
                     {
-                        int nDelay = 0 == n ? 1500 : 0;
-                        ThreadPool.QueueUserWorkItem(_ =>
+                        try
                         {
-                            try
-                            {
-                                Thread.Sleep(nDelay);
-                                byte[] ab = Encoding.UTF8.GetBytes(sVersionFile);
-                                c.Response.OutputStream.Write(ab, 0, ab.Length);
-                                c.Response.Close();
-                            }
-                            catch (Exception) { }
-                        });
-                    }
+                            Thread.Sleep(nDelay);
+                            byte[] ab = Encoding.UTF8.GetBytes(sVersionFile);
+                            c.Response.OutputStream.Write(ab, 0, ab.Length);
+                            c.Response.Close();
+                        }
+                        catch (Exception) { }
+                    });
                 }
             }) { IsBackground = true }.Start();
             return l;

@@ -282,7 +282,8 @@ namespace Hosting
         }
 
         /// <summary>
-        /// Fetches the zipped manifest; outside a repair a copy kept from an earlier run is used.
+        /// Fetches the zipped manifest; outside a repair a copy kept from an earlier run is used
+        /// when it is the announced one.
         /// </summary>
         public bool DownloadManifest(bool bRepair)
         {
@@ -291,9 +292,12 @@ namespace Hosting
                 m_lManifest = null;
                 if (!bRepair && File.Exists(ManifestFilename))
                 {
-                    cLog.Write("Use manifest " + ManifestFilename);
                     m_abManifest = File.ReadAllBytes(ManifestFilename);
-                    return true;
+                    if (IsAnnounced())
+                    {
+                        cLog.Write("Use manifest " + ManifestFilename);
+                        return true;
+                    }
                 }
                 string sZip = m_sName + m_sPatchVersion + ".xml.zip";
                 cLog.Write("Download manifest " + Url(sZip));
@@ -337,15 +341,20 @@ namespace Hosting
         /// </summary>
         public bool CheckDigitalSignature()
         {
+            bool bValid = IsAnnounced();
+            if (!bValid)
+            {
+                cLog.Warning("Manifest signature is invalid: " + ManifestFilename);
+            }
+            return bValid;
+        }
+
+        private bool IsAnnounced()
+        {
             using (SHA256 sha = SHA256.Create())
             {
-                bool bValid = null != m_abManifest && null != m_sSignature
+                return null != m_abManifest && null != m_sSignature
                     && 0 == string.Compare(Hex(sha.ComputeHash(m_abManifest)), m_sSignature, true);
-                if (!bValid)
-                {
-                    cLog.Warning("Manifest signature is invalid: " + ManifestFilename);
-                }
-                return bValid;
             }
         }
 
