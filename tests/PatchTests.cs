@@ -133,6 +133,16 @@ namespace CYREVIA.Tests
             Assert.Equal("", r.Completed(etStatusCode.STATUS_PATCHER_UPDATE_COMPLETED));
         }
 
+        static void Zip(string sZip, string sEntry, byte[] ab)
+        {
+            using (FileStream fs = File.Create(sZip))
+            using (ZipOutputStream zo = new ZipOutputStream(fs))
+            {
+                zo.PutNextEntry(new ZipEntry(sEntry));
+                zo.Write(ab, 0, ab.Length);
+            }
+        }
+
         /// <summary>
         /// Publishes the client manifest again with edit applied, its signature renewed or not.
         /// </summary>
@@ -145,12 +155,7 @@ namespace CYREVIA.Tests
                 sXml = new StreamReader(z.GetInputStream(0)).ReadToEnd();
             }
             byte[] ab = Encoding.UTF8.GetBytes(edit(sXml));
-            using (FileStream fs = File.Create(sZip))
-            using (ZipOutputStream zo = new ZipOutputStream(fs))
-            {
-                zo.PutNextEntry(new ZipEntry("Client1.0.0.1.xml"));
-                zo.Write(ab, 0, ab.Length);
-            }
+            Zip(sZip, "Client1.0.0.1.xml", ab);
             if (bSign)
             {
                 string sHash = BitConverter.ToString(System.Security.Cryptography.SHA256.Create().ComputeHash(ab)).Replace("-", "");
@@ -189,15 +194,7 @@ namespace CYREVIA.Tests
         [Fact]
         public void Errors_FileFailsItsCheck()
         {
-            Recorder r = PatchBroken(sOut =>
-            {
-                using (FileStream fs = File.Create(Path.Combine(sOut, "Client1.0.0.1", "Binaries", "a.txt.zip")))
-                using (ZipOutputStream zo = new ZipOutputStream(fs))
-                {
-                    zo.PutNextEntry(new ZipEntry("a.txt"));
-                    zo.Write(Encoding.ASCII.GetBytes("A9"), 0, 2);
-                }
-            });
+            Recorder r = PatchBroken(sOut => Zip(Path.Combine(sOut, "Client1.0.0.1", "Binaries", "a.txt.zip"), "a.txt", Encoding.ASCII.GetBytes("A9")));
             Assert.True(r.Said(cLocalizationTable.CheckFailed));
         }
 
