@@ -100,8 +100,25 @@ namespace CYREVIA.Tests
             Assert.Contains("Release notes: " + cPatcherSettings.PatchURL + "/notes/fr-FR.html", H.LauncherLog());
             Assert.Equal("French", CYREVIAInstallationRegistry.GetRegistryLanguage("English"));
             Assert.Equal(1036u, cPatcherSettings.Language.ToInt());
+            // A new start reads the choice back: a new AppDomain runs the static constructors again, as a new process does.
+            Process again = Setup();
+            AppDomain start = AppDomain.CreateDomain("new start", null, AppDomain.CurrentDomain.SetupInformation);
+            start.DoCallBack(NewStart);
+            H.Stop(again);
+            Assert.Equal("Lanceur CYREVIA", start.GetData("title"));
+            AppDomain.Unload(start);
             CYREVIAInstallationRegistry.SetRegistryLanguage("English", "English");
             cPatcherSettings.Language.Set("English");
+        }
+
+        static void NewStart()
+        {
+            H.Ui(() =>
+            {
+                cMain main = Show();
+                AppDomain.CurrentDomain.SetData("title", main.Text);
+                main.Close();
+            });
         }
 
         [Fact]

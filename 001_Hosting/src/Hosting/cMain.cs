@@ -75,6 +75,8 @@ namespace Hosting
             // Written back so that this installation has its registry entry, which the region
             // and the repair date are stored in.
             CYREVIAInstallationRegistry.SetRegistryLanguage(cPatcherSettings.m_sMetaLanguage, sLanguage);
+            // The English texts first: registered later, they would overwrite the loaded language.
+            cLocalizationTable.Initialize();
             LoadLanguage(sLanguage);
 
             cStats.CreatePatcherStats();
