@@ -21,5 +21,6 @@ if [ -z "${DISPLAY:-}" ]; then
   export DISPLAY=:$(cat "$RUN/display")
 fi
 mono Launcher/CYREVIALauncher.exe "$@"
-# The launcher may have restarted itself (self-patch): wait for every launcher process.
-while grep -qs CYREVIALauncher.exe /proc/[0-9]*/cmdline; do sleep 1; done
+# The launcher may have restarted itself (self-patch): wait for every launcher process, and for the
+# report windows (BugReport.exe) that the launchers of this game folder started, which send to the stand-in.
+while grep -qsF -e CYREVIALauncher.exe -e "$(pwd -P)/Launcher/BugReport.exe" /proc/[0-9]*/cmdline; do sleep 1; done

@@ -90,6 +90,8 @@ namespace CYREVIA.Tests
                     Assert.Equal("&Envoyer", Control<Button>(f, "cmdSend").Text);
                     Assert.Equal("Cliquez ici", Control<LinkLabel>(f, "linkViewData").Text);
                     Assert.Equal("Fermer", H.Field<Button>(H.Field<frmDetail>(f, "frmDetailView"), "btnClose").Text);
+                    Label id = Control<Label>(new frmBugReference("crash", "s", "Reference:CYREVIA-1"), "lblReportID");
+                    Assert.True(TextRenderer.MeasureText(id.Text, id.Font, id.Size, TextFormatFlags.WordBreak).Height <= id.Height, id.Text + " is cut");
                 });
             }
             finally
