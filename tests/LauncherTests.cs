@@ -78,6 +78,9 @@ namespace CYREVIA.Tests
         public void L7_L9_LanguageChoiceChangesTextsRegistryAndNotes()
         {
             Process server = Setup();
+            // A text left empty in the table the window switches from.
+            string sEnglish = Path.Combine(H.Out, "Localization", "English", Path.GetFileNameWithoutExtension(cGlobals.APPLICATION_NAME) + ".English.xml");
+            File.WriteAllText(sEnglish, File.ReadAllText(sEnglish).Replace("sRebootLater=\"Reboot Later\"", "sRebootLater=\"\""));
             CYREVIAInstallationRegistry.SetRegistryLanguage("English", "English");
             CYREVIAInstallationRegistry.SetRegistryRegion(NA);
             H.Ui(() =>
@@ -91,6 +94,7 @@ namespace CYREVIA.Tests
                 H.Call(popup, "SubmitChoiceAndHide", french);
 
                 Assert.Equal("Lanceur CYREVIA", main.Text);
+                Assert.Equal("Terminé", H.Field<Label>(main, "m_lblStatus").Text);
                 Assert.Single(main.Controls.OfType<Button>(), b => 135 == b.Left);
                 ToolTip tip = H.Field<ToolTip>(main, "m_ToolTip");
                 Assert.Equal("Choisir la langue", tip.GetToolTip(main.Controls.OfType<Button>().Single(b => 135 == b.Left)));

@@ -119,6 +119,23 @@ namespace CYREVIA.Tests
             Assert.Equal("B2", Read(sRoot, "CYREVIAGame/b.txt"));
             Assert.DoesNotContain(H.Requests(sData), s => s.Contains("/Client1.0.0.2/CYREVIAGame/"));
             Assert.False(Directory.Exists(sPackage));
+
+            // The patcher is closed while the background thread waits: the thread still ends and reports.
+            sRoot = H.NewDir("game");
+            server = H.PatchServer(sData, "1.0.0.1");
+            r = Patch(sRoot);
+            p = new cPatcher();
+            p.Init(r.Handler, sRoot);
+            Exception ex = null;
+            t = new Thread(() => { try { p.BackgroundUpdate(""); } catch (Exception e) { ex = e; } });
+            t.Start();
+            SpinWait.SpinUntil(() => "available" == r.Completed(etStatusCode.STATUS_BACKGROUND_UPDATE_COMPLETED), 30000);
+            p.Close();
+            p.m_StartBackgroundDownload.Set();
+            Assert.True(t.Join(30000));
+            H.Stop(server);
+            Assert.Null(ex);
+            Assert.Equal("error", r.Completed(etStatusCode.STATUS_BACKGROUND_UPDATE_COMPLETED));
         }
 
         [Fact]

@@ -186,6 +186,11 @@ namespace Hosting
         public void ButtonsRemoveAll()
         {
             this.containingGroupPanel.Controls.Clear();
+            foreach (RadioButton btn in this.buttons)
+            {
+                btn.Dispose();
+                btn.Font.Dispose();
+            }
             this.buttons.Clear();
         }
 

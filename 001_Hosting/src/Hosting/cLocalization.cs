@@ -247,7 +247,8 @@ namespace Hosting
                     ls.Sort(cGlobals.CompareExchangeWordsByLengthDesc);
                     foreach (string key in ls)
                     {
-                        if (m_strLocalizationOld.ContainsKey(key))
+                        // An empty old value has nothing to find, and Replace would throw on it.
+                        if (m_strLocalizationOld.ContainsKey(key) && 0 < m_strLocalizationOld[key].Length)
                         {
                             // Replacements run in sequence on the same string, so a new value that
                             // contains another key's old value can be replaced again later in the

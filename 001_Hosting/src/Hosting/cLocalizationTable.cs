@@ -362,12 +362,11 @@ namespace Hosting
         }
 
         /// <summary>
-        /// This getter adds a "." after the looked-up text, unlike the plain getters. Whatever is
-        /// stored under this key is shown with that extra period appended.
+        /// The stored text ends with its own period.
         /// </summary>
         public static string ToInstallCYREVIAYouMustBeLoggedInWithAdministratorRightsWeApologizeForAnyInconvenience
         {
-            get { return cLocalization.Get("sToInstallCYREVIAYouMustBeLoggedInWithAdministratorRightsWeApologizeForAnyInconvenience") + "."; }
+            get { return cLocalization.Get("sToInstallCYREVIAYouMustBeLoggedInWithAdministratorRightsWeApologizeForAnyInconvenience"); }
         }
 
         /// <summary>

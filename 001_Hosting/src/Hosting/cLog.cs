@@ -30,10 +30,10 @@ namespace Hosting
         static cLog()
         {
 
-            // args[0] is the program path, so the restart switch is only checked when at least two
-            // arguments follow it; a lone switch starts a fresh log.
+            // args[0] is the program path, so the restart switch is args[1], alone or followed by
+            // the PID, as ParseCommandLine takes it.
             string[] args = Environment.GetCommandLineArgs();
-            if (2 < args.Length)
+            if (1 < args.Length)
             {
                 // 再起動アプリだった場合は
                 // ログ名は使い捨てにして

@@ -588,10 +588,12 @@ namespace Hosting
 
                 UpdateStatus(etStatusCode.ETA_STOP, "");
 
-                // Deleting the background manifest here, on every exit path, means a later
-                // foreground client update cannot treat a finished background download as the
-                // current patch state and skip the real patch before the game is launched.
-                m_dlBackground.DeleteManifest(); // to resolve that downloading from backgound ends normally and launch game before real patch occurs
+                // Deleting the background manifest here, on every exit path that still holds the
+                // downloader, means a later foreground client update cannot treat a finished
+                // background download as the current patch state and skip the real patch before
+                // the game is launched.
+                if (m_dlBackground != null)
+                    m_dlBackground.DeleteManifest(); // to resolve that downloading from backgound ends normally and launch game before real patch occurs
                 // The background flags are reset only when the background patch was started, so a
                 // background thread that ends early leaves the UI's availability state as it was.
                 if (m_bIsBGPatchStarted) 

@@ -254,8 +254,8 @@ CYREVIALauncher.exe -patchtest [manifest full URL] [GET|HEAD]
                     string strPathsOnly = System.IO.Path.GetDirectoryName(elementPatching.m_sFilename);
                     string strFileOnly = System.IO.Path.GetFileName(elementPatching.m_sFilename);
                     // The source URL joins base, patch folder, relative path and file name plus
-                    // .zip, using the local directory separator char.
-                    string sUrlDownloadSource = string.Format("{0}{1}{2}{3}{4}.zip", sPatchUrlSource, System.IO.Path.DirectorySeparatorChar, strPathsOnly, System.IO.Path.DirectorySeparatorChar, strFileOnly);
+                    // .zip with URL slashes; a file at the patch root has no path part.
+                    string sUrlDownloadSource = string.Format("{0}/{1}{2}.zip", sPatchUrlSource, 0 < strPathsOnly.Length ? strPathsOnly.Replace('\\', '/') + "/" : "", strFileOnly);
                     // The manifest size is text and is compared with the decimal form of the
                     // returned length, so leading zeros or spaces count as a mismatch.
                     UInt64 nHttpRequestContentLength = 0;

@@ -20,6 +20,7 @@ namespace Hosting
         {
             this.m_nValue = 0;
             this.m_nMaximum = 0;
+            this.m_bIs100PercentButNoValue = false;
         }
 
         public long Value

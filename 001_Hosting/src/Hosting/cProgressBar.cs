@@ -79,7 +79,12 @@ namespace Hosting
 				// Fill width is Width*Value/Maximum in long arithmetic before the cast, e.g.
 				// 400*30/120 = 100 pixels; anything wider than the bitmap is clipped.
 				gr.DrawImageUnscaledAndClipped(m_bmpBar, new Rectangle(0,0, (int)(Width*m_nValue/m_nMaximum), Height));
+				Image imgOld = picProgress.Image;
 				picProgress.Image = bmpProgress;
+				if (imgOld != null)
+				{
+					imgOld.Dispose();
+				}
 
                 gr.Dispose();
 			}

@@ -25,7 +25,7 @@ namespace Hosting
             m_Info.m_strLastInstallerVersion = installerVersion;
         }
 
-        public static void GetInfo(string installerName, string installerVersion)
+        public static void GetInfo(out string installerName, out string installerVersion)
         {
             installerName = m_Info.m_strLastInstallerName;
             installerVersion = m_Info.m_strLastInstallerVersion;

@@ -138,9 +138,9 @@ namespace Hosting
 				}
 				string sFilename = sDir + Path.DirectorySeparatorChar + sFile;
 
-				// Existing settings files are never overwritten; only a missing file takes the
-				// save path.
-				if (false == File.Exists(sFilename))
+				// The GUI element is written into the existing localization file; a missing file
+				// is skipped.
+				if (true == File.Exists(sFilename))
 				{
 					Save(sFilename);
 				}

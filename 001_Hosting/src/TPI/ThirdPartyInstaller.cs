@@ -51,22 +51,24 @@ namespace TPI
         {            
             try
             {
-                Process process = new Process();
-                process.StartInfo.FileName = setupFile;
-                process.StartInfo.Arguments = m_commandLineOptions;
-                process.StartInfo.CreateNoWindow = true;
-                process.StartInfo.ErrorDialog = false;
-                // UseShellExecute must be false for CreateNoWindow to take effect, and it also
-                // means the setup file must be an executable.
-                process.StartInfo.UseShellExecute = false;
-                process.EnableRaisingEvents = true;
+                using (Process process = new Process())
+                {
+                    process.StartInfo.FileName = setupFile;
+                    process.StartInfo.Arguments = m_commandLineOptions;
+                    process.StartInfo.CreateNoWindow = true;
+                    process.StartInfo.ErrorDialog = false;
+                    // UseShellExecute must be false for CreateNoWindow to take effect, and it also
+                    // means the setup file must be an executable.
+                    process.StartInfo.UseShellExecute = false;
+                    process.EnableRaisingEvents = true;
                               
-                process.Start();
-                // Started is raised only after Start succeeds, so a setup that fails to launch
-                // raises only the error event.
-                OnStarted();
-                process.WaitForExit();                        
-                OnFinished(GetInstallationResult(process.ExitCode));
+                    process.Start();
+                    // Started is raised only after Start succeeds, so a setup that fails to launch
+                    // raises only the error event.
+                    OnStarted();
+                    process.WaitForExit();                        
+                    OnFinished(GetInstallationResult(process.ExitCode));
+                }
              }
              catch (System.Exception exception)
              {
@@ -110,7 +112,10 @@ namespace TPI
         {
             try
             {
-                return (Registry.LocalMachine.OpenSubKey(key) == null) ? false : true;
+                using (RegistryKey registryKey = Registry.LocalMachine.OpenSubKey(key))
+                {
+                    return (registryKey == null) ? false : true;
+                }
             }
             catch (Exception exception)
             {

@@ -99,55 +99,57 @@ namespace TPIManager
         
         private void LoadInstallerDictionary(string filename)
         {            
-            XmlTextReader reader = new XmlTextReader(filename);
-            // Null resolver keeps external entities and DTDs from being fetched.
-            reader.XmlResolver = null;
-            
-            while (reader.Read())
+            using (XmlTextReader reader = new XmlTextReader(filename))
             {
-                reader.MoveToContent();
-
-                if (reader.NodeType == XmlNodeType.Element && (reader.Name == "InstallerInfo"))
+                // Null resolver keeps external entities and DTDs from being fetched.
+                reader.XmlResolver = null;
+            
+                while (reader.Read())
                 {
-                    bool hasName            = false;
-                    bool hasDllPath         = false;
-                    bool hasSetupFilePath   = false;
-                    
-                    String dllPath          = "";
-                    String setupFilePath    = "";
-                    
-                    // Reads child elements until all three are found; any other element aborts
-                    // with a format error.
-                    while ((!hasName || !hasDllPath || !hasSetupFilePath) && reader.Read())
+                    reader.MoveToContent();
+
+                    if (reader.NodeType == XmlNodeType.Element && (reader.Name == "InstallerInfo"))
                     {
-                        reader.MoveToContent();
+                        bool hasName            = false;
+                        bool hasDllPath         = false;
+                        bool hasSetupFilePath   = false;
+                    
+                        String dllPath          = "";
+                        String setupFilePath    = "";
+                    
+                        // Reads child elements until all three are found; any other element aborts
+                        // with a format error.
+                        while ((!hasName || !hasDllPath || !hasSetupFilePath) && reader.Read())
+                        {
+                            reader.MoveToContent();
                         
-                        if (reader.Name == "Name")
-                        {
-                            hasName = true;
-                            // The name text is consumed but not stored.
-                            reader.ReadString();                            
+                            if (reader.Name == "Name")
+                            {
+                                hasName = true;
+                                // The name text is consumed but not stored.
+                                reader.ReadString();                            
+                            }
+                            else if (reader.Name == "DllRelativePath")
+                            {
+                                hasDllPath = true;
+                                dllPath = reader.ReadString();
+                            }
+                            else if (reader.Name == "SetupFileRelativePath")
+                            {
+                                hasSetupFilePath = true;
+                                setupFilePath = reader.ReadString();
+                            }
+                            else
+                            {
+                                throw new ApplicationException("Bad TPI.XML format.");
+                            }
                         }
-                        else if (reader.Name == "DllRelativePath")
-                        {
-                            hasDllPath = true;
-                            dllPath = reader.ReadString();
-                        }
-                        else if (reader.Name == "SetupFileRelativePath")
-                        {
-                            hasSetupFilePath = true;
-                            setupFilePath = reader.ReadString();
-                        }
-                        else
-                        {
-                            throw new ApplicationException("Bad TPI.XML format.");
-                        }
-                    }
                     
-                    if (hasName && hasDllPath && hasSetupFilePath)
-                    {
-                        // Keyed by DLL path, so two entries with the same DLL throw on Add.
-                        m_installers.Add(dllPath, setupFilePath);
+                        if (hasName && hasDllPath && hasSetupFilePath)
+                        {
+                            // Keyed by DLL path, so two entries with the same DLL throw on Add.
+                            m_installers.Add(dllPath, setupFilePath);
+                        }
                     }
                 }
             }
