@@ -140,7 +140,7 @@ namespace CYREVIA.Tests
         }
 
         [Fact]
-        public void R9_DxdiagMissingIsWarnedAndLeftOut()
+        public void R9_DxdiagWritesItsFileOrIsWarnedAndLeftOut()
         {
             H.UseLocalization("BugReport");
             string sCrashLog = Path.Combine(H.Out, "CrashReport.log");
@@ -150,6 +150,23 @@ namespace CYREVIA.Tests
                 Assert.Empty(H.Field<System.Collections.Generic.List<string>>(f, "Attachments"));
             });
             Assert.Contains("Message: Unable to run dxdiag.exe.", File.ReadAllText(sCrashLog));
+
+            // A dxdiag on the PATH, started from a folder whose path holds a space, gets that path whole.
+            string sBin = H.NewDir("bin"), sWork = H.NewDir("with space"), sPath = Environment.GetEnvironmentVariable("PATH"), sCwd = Directory.GetCurrentDirectory();
+            File.WriteAllText(Path.Combine(sBin, "dxdiag.exe"), "#!/bin/sh\n[ \"$1\" = /t ] && echo DxDiag > \"$2\"\n");
+            Process.Start("chmod", "+x " + Path.Combine(sBin, "dxdiag.exe")).WaitForExit();
+            Environment.SetEnvironmentVariable("PATH", sBin + ":" + sPath);
+            Directory.SetCurrentDirectory(sWork);
+            try
+            {
+                H.Ui(() => new frmReport(new[] { "-url", "u", "-type", "crash", "-summary", "s", "-dxdiag", "-quiet" }));
+                Assert.True(SpinWait.SpinUntil(() => File.Exists(Path.Combine(sWork, "dxdiag.txt")), 10000));
+            }
+            finally
+            {
+                Directory.SetCurrentDirectory(sCwd);
+                Environment.SetEnvironmentVariable("PATH", sPath);
+            }
         }
     }
 }

@@ -407,27 +407,28 @@ namespace BugReport
                     httprequest.KeepAlive = true;
                     httprequest.ContentLength = mo.Length;
 
-                    Stream requestStream = httprequest.GetRequestStream();
-                    // GetBuffer can be longer than the data written, so only mo.Length bytes are
-                    // sent, matching ContentLength. The int cast limits the body to about 2 GB.
-                    requestStream.Write(mo.GetBuffer(), 0, (int)mo.Length);
-
-                    Log("Sent report.");
-                    if (frmProgress != null)
+                    using (Stream requestStream = httprequest.GetRequestStream())
                     {
-                        frmProgress.Set(cLocalizationTable.SendReportProgress4);
+                        // GetBuffer can be longer than the data written, so only mo.Length bytes are
+                        // sent, matching ContentLength. The int cast limits the body to about 2 GB.
+                        requestStream.Write(mo.GetBuffer(), 0, (int)mo.Length);
+
+                        Log("Sent report.");
+                        if (frmProgress != null)
+                        {
+                            frmProgress.Set(cLocalizationTable.SendReportProgress4);
+                        }
+
+                        // HttpWebRequest throws WebException for error statuses. Such a failure is
+                        // caught below and logged, and m_bResponseSuccess keeps the false that
+                        // SendReport set; the usings release the streams on that path too.
+                        using (HttpWebResponse httpresponse = (HttpWebResponse)httprequest.GetResponse())
+                        using (StreamReader sr = new StreamReader(httpresponse.GetResponseStream()))
+                        {
+                            m_sResponse = sr.ReadToEnd();
+                            m_bResponseSuccess = ((int)httpresponse.StatusCode < 400);
+                        }
                     }
-
-                    // HttpWebRequest throws WebException for error statuses. Such a failure is
-                    // caught below and logged, and m_bResponseSuccess keeps the false that
-                    // SendReport set.
-                    HttpWebResponse httpresponse = (HttpWebResponse)httprequest.GetResponse();
-                    StreamReader sr = new StreamReader(httpresponse.GetResponseStream());
-                    m_sResponse = sr.ReadToEnd();
-                    m_bResponseSuccess = ((int)httpresponse.StatusCode < 400);
-
-                    sr.Close();
-                    requestStream.Close();
                 }
 
                 mo.Close();
@@ -534,7 +535,7 @@ namespace BugReport
 
             try
             {
-                Process.Start("dxdiag.exe", "/t " + DxdiagFileName);
+                Process.Start("dxdiag.exe", "/t \"" + DxdiagFileName + "\"");
             }
             catch (Exception)
             {
