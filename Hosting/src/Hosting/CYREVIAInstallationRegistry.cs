@@ -189,20 +189,20 @@ namespace Hosting
             try
             {
                 cLog.Write("GetRegistryLanguage");
-                cModifyRegistry Registry = new cModifyRegistry();
+                cModifyRegistry registry = new cModifyRegistry();
 
                 List<string> regKeyList; 
                 regKeyList = GetRootKeyForThisCYREVIAInstallation();
                 
                 foreach (string sRootKeyName in regKeyList)
                 {
-                    object tmpValue = Registry.Read(topLevel, sRootKeyName, sValueName_Installation_Language);
+                    object tmpValue = registry.Read(topLevel, sRootKeyName, sValueName_Installation_Language);
 
                     if (tmpValue != null)
                     {
-                        string path = cConvertType.Value<string>(tmpValue.ToString());
+                        string sLanguageID = cConvertType.Value<string>(tmpValue.ToString());
 
-                        if (path != null)
+                        if (sLanguageID != null)
                         {
                             // NB the language ID is an unsigned word:
                             // http://msdn.microsoft.com/en-us/goglobal/bb895996.aspx
@@ -211,7 +211,7 @@ namespace Hosting
                             // Values that are not a plain 0 to 65535 integer are skipped and the
                             // next slot is tried; the first parsable one ends the search even if
                             // it maps to no known language.
-                            if (ushort.TryParse((string)path, out id)) {
+                            if (ushort.TryParse(sLanguageID, out id)) {
 
                                 lang = cLanguageIdentifier.ConvertLanguage(id);
 
@@ -238,7 +238,7 @@ namespace Hosting
         {
             try
             {
-                cModifyRegistry Registry = new cModifyRegistry();
+                cModifyRegistry registry = new cModifyRegistry();
 
                 List<string> regKeyList = GetRootKeyForThisCYREVIAInstallation();
 
@@ -253,7 +253,7 @@ namespace Hosting
 
                 foreach (string sTopKeyName in regKeyList)
                 {
-                    object tmpValue = Registry.Read(topLevel, sTopKeyName, sValueName_Installation_Language);
+                    object tmpValue = registry.Read(topLevel, sTopKeyName, sValueName_Installation_Language);
 
                     if (tmpValue != null)
                     {
@@ -263,7 +263,7 @@ namespace Hosting
                         {
                             // Writes into the first slot that already has a language value and
                             // stops; other matching slots keep their old value.
-                            return Registry.Write(topLevel, sTopKeyName, sValueName_Installation_Language, langID);
+                            return registry.Write(topLevel, sTopKeyName, sValueName_Installation_Language, langID);
                         }
                     }
                 } // END of foreach (string sTopKeyName in regKeyList)
@@ -273,7 +273,7 @@ namespace Hosting
                 string sPathToTopLevel = GetRootKeyForThisOSType();
 
                 // METHOD :: LOOK FOR FREE SLOT
-                string[] subKeys = Registry.GetSortedListSubKeyOneStep(topLevel, sPathToTopLevel);
+                string[] subKeys = registry.GetSortedListSubKeyOneStep(topLevel, sPathToTopLevel);
 
                 if (subKeys == null)
                 {
@@ -333,10 +333,10 @@ namespace Hosting
                 // create new additional registry entry for THIS CYREVIA installation
                 string newKeyPath = sPathToTopLevel + Path.DirectorySeparatorChar + newSlotIndex;
 
-                bool bSetNewKeyLanguage = Registry.Write(topLevel, newKeyPath, sValueName_Installation_Language, langID);
+                bool bSetNewKeyLanguage = registry.Write(topLevel, newKeyPath, sValueName_Installation_Language, langID);
                 // Both values must be written for the new slot to be found again later, since
                 // lookups match on the installation path.
-                bool bSetNewKeyPath = Registry.Write(topLevel, newKeyPath, sValueName_Installation_Path, cGlobals.GetParentDir());
+                bool bSetNewKeyPath = registry.Write(topLevel, newKeyPath, sValueName_Installation_Path, cGlobals.GetParentDir());
 
                 return bSetNewKeyLanguage && bSetNewKeyPath;
 
@@ -396,7 +396,7 @@ namespace Hosting
 
             try
             {
-                cModifyRegistry Registry = new cModifyRegistry();
+                cModifyRegistry registry = new cModifyRegistry();
 
                 List<string> regKeyList;
 
@@ -404,7 +404,7 @@ namespace Hosting
 
                 foreach (string sRootKeyName in regKeyList) {
 
-                    object tmpValue = Registry.Read( topLevel, sRootKeyName, sValueName );
+                    object tmpValue = registry.Read( topLevel, sRootKeyName, sValueName );
 
                     if (tmpValue != null) {
 
@@ -431,7 +431,7 @@ namespace Hosting
 
             try
             {
-                cModifyRegistry Registry = new cModifyRegistry();
+                cModifyRegistry registry = new cModifyRegistry();
 
                 List<string> regKeyList;
 
@@ -441,7 +441,7 @@ namespace Hosting
                 {
                     // Stops at the first slot that accepts the write, so only one matching slot is
                     // updated.
-                    bValueSet = Registry.Write( topLevel, sRootKeyName, sValueName, sValue );
+                    bValueSet = registry.Write( topLevel, sRootKeyName, sValueName, sValue );
 
                     if (bValueSet) {
                         break;
@@ -468,8 +468,8 @@ namespace Hosting
                 if (string.IsNullOrEmpty(tlKey)) {
                     return false;
                 }
-                var Registry = new cModifyRegistry();
-                return Registry.Write(topLevel, tlKey, valueName, value);
+                var registry = new cModifyRegistry();
+                return registry.Write(topLevel, tlKey, valueName, value);
             }
             catch (Exception ex)
             {
@@ -486,8 +486,8 @@ namespace Hosting
                 if (string.IsNullOrEmpty(tlKey)) {
                     return null;
                 }
-                var Registry = new cModifyRegistry();
-                object value = Registry.Read(topLevel, tlKey, valueName);
+                var registry = new cModifyRegistry();
+                object value = registry.Read(topLevel, tlKey, valueName);
                 return value == null ? null : value.ToString();
             }
             catch (Exception ex)
@@ -501,13 +501,13 @@ namespace Hosting
         {
             try
             {
-                cModifyRegistry Registry = new cModifyRegistry();
+                cModifyRegistry registry = new cModifyRegistry();
 
                 List<string> regKeyList = GetRootKeyForThisCYREVIAInstallation();
 
                 foreach (string sRootKeyName in regKeyList)
                 {
-                    object tmpValue = Registry.Read(topLevel, sRootKeyName, sValueName);
+                    object tmpValue = registry.Read(topLevel, sRootKeyName, sValueName);
 
                     if (tmpValue != null)
                     {
@@ -516,7 +516,7 @@ namespace Hosting
                         if (sValue != null && 0 < sValue.Length)
                         {
                             // Removes the value only from the first slot where it is non-empty.
-                            return Registry.DeleteKey(topLevel, sRootKeyName, sValueName);
+                            return registry.DeleteKey(topLevel, sRootKeyName, sValueName);
                         }
                     }
 

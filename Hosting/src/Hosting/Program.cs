@@ -259,7 +259,7 @@ namespace Hosting
             try
             {
                 int nTryCount = 0;
-                Process gProcess = cGlobals.EnumThreadsForPid(nPID);
+                Process gProcess = cGlobals.FindProcessById(nPID);
                 if (null != gProcess)
                 {
                     do
@@ -330,7 +330,7 @@ namespace Hosting
                 cLog.Warning(err.Message);
             }
 
-            return false; ;
+            return false;
         }
 
         /// <summary>

@@ -22,7 +22,7 @@ namespace Hosting
         {
         }
 
-        private void XmlReader(ref XmlReader reader, out string sOut, string sAttribute, string sInitialValue)
+        private void ReadAttribute(ref XmlReader reader, out string sOut, string sAttribute, string sInitialValue)
         {
             // Assigned first because an out parameter must be set even if the read throws.
             sOut = "";
@@ -43,13 +43,13 @@ namespace Hosting
 
         public cXmlElement(XmlReader reader)
         {
-            XmlReader(ref reader, out m_sFilename, "Filename", "");
-            XmlReader(ref reader, out m_sTimestamp, "Timestamp", "");
-            XmlReader(ref reader, out m_sSize, "Size", "0");
-            XmlReader(ref reader, out m_sCRC, "CRC", "0");
+            ReadAttribute(ref reader, out m_sFilename, "Filename", "");
+            ReadAttribute(ref reader, out m_sTimestamp, "Timestamp", "");
+            ReadAttribute(ref reader, out m_sSize, "Size", "0");
+            ReadAttribute(ref reader, out m_sCRC, "CRC", "0");
 
-            XmlReader(ref reader, out m_sDownloadSize, "DownloadSize", "0");
-            XmlReader(ref reader, out m_sMD5, "MD5", "0");
+            ReadAttribute(ref reader, out m_sDownloadSize, "DownloadSize", "0");
+            ReadAttribute(ref reader, out m_sMD5, "MD5", "0");
         }
 
         /// <summary>
@@ -155,14 +155,14 @@ namespace Hosting
         /// </summary>
         public cXmlElementPatching Get(string sName, bool bIsSuccess)
         {
-            cXmlElementPatching cXmlElementPatching = (cXmlElementPatching)this.m_PatchingHashFiles[sName];
+            cXmlElementPatching element = (cXmlElementPatching)this.m_PatchingHashFiles[sName];
 
-            if (null == cXmlElementPatching)
+            if (null == element)
             {
                 return null;
             }
 
-            return (cXmlElementPatching.m_bIsSuccess == bIsSuccess) ? cXmlElementPatching : null;
+            return (element.m_bIsSuccess == bIsSuccess) ? element : null;
         }
 
         /// <summary>

@@ -296,8 +296,6 @@ namespace Hosting
                 strKey = strKey.Replace(" ", "_");
                 strKey = strKey.ToUpper();
 
-                string strTemp = "";
-                dic.TryGetValue(strKey, out strTemp);
                 // An existing key is overwritten, so the last value added wins.
                 dic[strKey] = strValue;
             }

@@ -379,7 +379,7 @@ namespace Hosting
         }
 
         /// <summary>
-        /// This getter also appends ".". Only these three sentence getters do so.
+        /// This getter also appends ".". Only these two sentence getters do so.
         /// </summary>
         public static string PleaseRerunTheLauncherAfterRebooting
         {

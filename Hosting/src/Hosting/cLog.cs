@@ -559,11 +559,9 @@ namespace Hosting
                         && sDescription.Length > 0
                         ? " -description \"" + EscapeArgument(sDescription) + "\""
                         : "")
-                + " -file \"launcher.log\""
+                + " -file \"" + m_sFilename + "\""
                 ;
 
-                // The file argument is a literal; it must match m_sFilename for the reporter to
-                // find the log.
                 Report("REPORT BUG",
                     sAddedSummary, sDescription, sArgs);
             }
@@ -590,7 +588,7 @@ namespace Hosting
                 + " -reporter \"" + EscapeArgument(cPatcherSettings.m_sLogReportReporter) + "\""
                 + " -summary \"" + EscapeArgument(sAddedSummary) + "\""
                 + " -description \"" + EscapeArgument(sDescription) + "\""
-                + " -file \"launcher.log\""
+                + " -file \"" + m_sFilename + "\""
                 ;
 
                 Report("REPORT LOG",

@@ -22,15 +22,11 @@ namespace Hosting
         {
             get
             {
-                {
-                    return m_bBackgroundDownloadAvailable;
-                }
+                return m_bBackgroundDownloadAvailable;
             }
             set
             {
-                {
-                    m_bBackgroundDownloadAvailable = value;
-                }
+                m_bBackgroundDownloadAvailable = value;
             }
         }
 

@@ -76,14 +76,14 @@ namespace Hosting
             /// </summary>
             public cPatcherStats() 
             {
-                IDictionary<etOverall, string>.Update(etOverall.PATCH_SUCCESS, "FALSE", ref m_dicOverall);
-                IDictionary<etOverall, string>.Update(etOverall.FILE_REQUIRED_PATCH, "0", ref m_dicOverall);
-                IDictionary<etOverall, string>.Update(etOverall.FILE_PATCHED, "0", ref m_dicOverall);
+                cStatsDictionary<etOverall, string>.Update(etOverall.PATCH_SUCCESS, "FALSE", ref m_dicOverall);
+                cStatsDictionary<etOverall, string>.Update(etOverall.FILE_REQUIRED_PATCH, "0", ref m_dicOverall);
+                cStatsDictionary<etOverall, string>.Update(etOverall.FILE_PATCHED, "0", ref m_dicOverall);
 
-                IDictionary<etHttp, string>.Update(etHttp.SPEND_TIME, "0", ref m_dicHTTP);
-                IDictionary<etHttp, string>.Update(etHttp.DOWNLOAD_SIZE, "0", ref m_dicHTTP);
-                IDictionary<etHttp, string>.Update(etHttp.DOWNLOAD_FILE_COUNT, "0", ref m_dicHTTP);
-                IDictionary<etHttp, string>.Update(etHttp.TIME_OUTS_COUNT, "0", ref m_dicHTTP);
+                cStatsDictionary<etHttp, string>.Update(etHttp.SPEND_TIME, "0", ref m_dicHTTP);
+                cStatsDictionary<etHttp, string>.Update(etHttp.DOWNLOAD_SIZE, "0", ref m_dicHTTP);
+                cStatsDictionary<etHttp, string>.Update(etHttp.DOWNLOAD_FILE_COUNT, "0", ref m_dicHTTP);
+                cStatsDictionary<etHttp, string>.Update(etHttp.TIME_OUTS_COUNT, "0", ref m_dicHTTP);
             }
 
             /// <summary>
@@ -120,8 +120,8 @@ namespace Hosting
 
             public void Print(etOutput outType)
             {
-                IDictionary<etOverall, string>.Print(ref m_dicOverall, outType);
-                IDictionary<etHttp, string>.Print(ref m_dicHTTP, outType);
+                cStatsDictionary<etOverall, string>.Print(ref m_dicOverall, outType);
+                cStatsDictionary<etHttp, string>.Print(ref m_dicHTTP, outType);
             }
 
             /// <summary>
@@ -307,7 +307,6 @@ namespace Hosting
                 XmlWriterSettings xmlSettings = new XmlWriterSettings();
                 xmlSettings.NewLineOnAttributes = true;
                 xmlSettings.Indent = true;
-                xmlSettings.NewLineOnAttributes = true;
                 xmlSettings.Encoding = Encoding.UTF8;
 
 		        // With no log output stream, no XML is written.
@@ -344,10 +343,10 @@ namespace Hosting
         }
     
         /// <summary>
-        /// Inside cStats, IDictionary&lt;L, R&gt; refers to this class, not to the collection
-        /// interface. Its printers write to the log, or to m_xmlWriter for XML output.
+        /// Fills and prints the stats dictionaries; the printers write to the log, or to
+        /// m_xmlWriter for XML output.
         /// </summary>
-        public static class IDictionary<L, R>
+        public static class cStatsDictionary<L, R>
         {
             public static void Update(L l, R r, ref Dictionary<L, R> dic)
             {
@@ -369,7 +368,7 @@ namespace Hosting
                         str = typeof(L).UnderlyingSystemType.Name; 
                     }
                     
-                    IDictionary<L, R>.Print(str, ref dic, outType);
+                    cStatsDictionary<L, R>.Print(str, ref dic, outType);
                 }
                 catch (Exception err)
                 {
@@ -399,7 +398,7 @@ namespace Hosting
 
                             dic.TryGetValue(key, out value);
 
-                            IDictionary<L, R>.Print(new KeyValuePair<L, R>(key, value), outType);
+                            cStatsDictionary<L, R>.Print(new KeyValuePair<L, R>(key, value), outType);
 
                         }
 

@@ -158,13 +158,9 @@ namespace Hosting
 		// パースしてデータセット
 		private static void Load(System.Xml.XmlReader reader)
 		{
+			// GUI
 			int nX = 0;
 			int nY = 0;
-
-			// GUI
-			nX = 0;
-			// Reset before each pair so the previous button's value never carries over.
-			nY = 0;
 			cSettings.SetAttributeValue(reader.GetAttribute("OptionsButtonX"), ref nX);
 			cSettings.SetAttributeValue(reader.GetAttribute("OptionsButtonY"), ref nY);
             // Only Options, Language, Repair and Start positions are read and written; the others
