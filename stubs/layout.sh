@@ -9,14 +9,14 @@ top=$(cd "$(dirname "$0")/.." && pwd)
 RUN=${RUN:-$top/.run}
 PATCH_PORT=${PATCH_PORT:-8080}
 REPORT_PORT=${REPORT_PORT:-8081}
-dotnet build -nologo -v q "$top/002_BugReport/BugReport.csproj" >/dev/null
+dotnet build -nologo -v q "$top/BugReport/BugReport.csproj" >/dev/null
 dotnet build -nologo -v q "$top/stubs/game/CYREVIAGame.csproj" >/dev/null
 dotnet build -nologo -v q "$top/stubs/tpi/SampleInstaller.csproj" >/dev/null
 
 game=$RUN/game
 rm -rf "$game" "$RUN/patchdata"
 mkdir -p "$game/Launcher" "$game/Binaries" "$game/TPI"
-cp -r "$top/Hosting/bin/Debug/net48/." "$top/002_BugReport/bin/Debug/net48/." "$game/Launcher/"
+cp -r "$top/Hosting/bin/Debug/net48/." "$top/BugReport/bin/Debug/net48/." "$game/Launcher/"
 cc -shared -fPIC -o "$game/Launcher/libuser32.dll.so" "$top/stubs/win32/win32.c"
 python3 "$top/stubs/win32/dllmap.py" "$game/Launcher/CYREVIALauncher.exe.config"
 cat > "$game/Launcher/Environment.xml" <<XML

@@ -4,9 +4,9 @@
 set -euo pipefail
 top=$(cd "$(dirname "$0")/.." && pwd)
 RUN=${RUN:-$top/.run} REPORT_PORT=${REPORT_PORT:-8081}
-dotnet build -nologo -v q "$top/002_BugReport/BugReport.csproj" >/dev/null
+dotnet build -nologo -v q "$top/BugReport/BugReport.csproj" >/dev/null
 mkdir -p "$RUN/bugreport"
-cp -r "$top/002_BugReport/bin/Debug/net48/." "$RUN/bugreport/"
+cp -r "$top/BugReport/bin/Debug/net48/." "$RUN/bugreport/"
 cd "$RUN/bugreport"
 printf 'Game started\n=== Critical error: ===\nat CYREVIAGame.World.Tick()\nat CYREVIAGame.Main()\n' > game.log
 echo "sample attachment" > extra.txt
