@@ -47,7 +47,7 @@ namespace BugReport
             else
             {
                 // Test in dev build
-    		    if (!System.Windows.Forms.Application.ExecutablePath.Contains(@"\CYREVIA\Branches"))
+    		    if (!Application.ExecutablePath.Contains(@"\CYREVIA\Branches"))
     		    {
     		        f.SendReport();
     		    }

@@ -142,8 +142,8 @@ BugReport.exe -t Test1
             {
                 String[] sFileList      = { "gethering informations.", "zipping the attachments.", "send report to the server. please wait.", "receiving response" };
                 // Each of the four steps fills a quarter of the bar: 100 / 4 = 25.
-                int   IPercentageUnit   = 100 / sFileList.Length;
-                frmProgress frmProgress = new frmProgress(IPercentageUnit);
+                int   nPercentageUnit   = 100 / sFileList.Length;
+                frmProgress frmProgress = new frmProgress(nPercentageUnit);
 
                 Thread t = new Thread(Test1_5_ThreadWorker) { Name = "Update Progress Form" };
                 t.Start(frmProgress);

@@ -204,8 +204,8 @@ namespace BugReport
             Log("Summary:           " + Summary);
             Log("Description:       " + Description);
             Log("Files:             " + string.Join(", ", Attachments.ToArray()));
-            Log("DxDiag:            " + DxdiagFileName.ToString());
-            Log("Log:               " + LogFileName.ToString());
+            Log("DxDiag:            " + DxdiagFileName);
+            Log("Log:               " + LogFileName);
             Log("Quiet:             " + Quiet.ToString());
             Log("ErrorCode:         " + ErrorCode);
             Log("User build:        " + IsUserBuild.ToString());
@@ -240,10 +240,10 @@ namespace BugReport
 
         private void frmReport_Load(object sender, EventArgs e)
         {
-            Text = Text.Replace("{Param: TITLE}", Title);
-            lblTitle.Text = lblTitle.Text.Replace("{Param: TITLE}", Title);
-            lblTitle.Text = lblTitle.Text.Replace("{Param: REPORTER}", Reporter);
-            lblLowerDesc.Text = lblLowerDesc.Text.Replace("{Param: REPORTER}", Reporter);
+            Text = Text.Replace(cLocalizationHelper.TitlePattern, Title);
+            lblTitle.Text = lblTitle.Text.Replace(cLocalizationHelper.TitlePattern, Title);
+            lblTitle.Text = lblTitle.Text.Replace(cLocalizationHelper.ReporterPattern, Reporter);
+            lblLowerDesc.Text = lblLowerDesc.Text.Replace(cLocalizationHelper.ReporterPattern, Reporter);
 
             //Moved from the designer's properties for this control because the button could've lost focus when clicked on by the mouse
             cmdSend.Focus();
@@ -433,7 +433,7 @@ namespace BugReport
 
                 mo.Close();
 
-                Log("Received response: " + m_sResponse ?? "");
+                Log("Received response: " + m_sResponse);
             }
             catch (Exception e)
             {
@@ -702,10 +702,10 @@ namespace BugReport
         {
             Log("Setting language to: " + sLanguage);
 
-            cLocalization.InitLanguage("Localization");
+            cLocalization.InitLanguage(cLocalizationHelper.m_sMetaRootLanguageFolder);
             cLocalizationHelper.Language = sLanguage;
             cLog.Write("Selected Language:" + cLocalizationHelper.Language);
-            cLocalization.FileLoad("Localization", "English", cLocalizationHelper.Language);
+            cLocalization.FileLoad(cLocalizationHelper.m_sMetaRootLanguageFolder, cLocalizationHelper.m_sMetaLanguage, cLocalizationHelper.Language);
         
             // Localize forms
             frmDetailView.TranslateWords();
@@ -723,12 +723,12 @@ namespace BugReport
 
         private void Testbutton1_Click(object sender, EventArgs e)
         {
-            ChangeToSelectedLanguage(cLocalization.GetLanguageRandom("English"));
+            ChangeToSelectedLanguage(cLocalization.GetLanguageRandom(cLocalizationHelper.m_sMetaLanguage));
         }
 
         private void GetSelectedLanguageFromWindowRegistry()
         {
-            ChangeToSelectedLanguage(CYREVIAInstallationRegistry.GetRegistryLanguage("English"));
+            ChangeToSelectedLanguage(CYREVIAInstallationRegistry.GetRegistryLanguage(cLocalizationHelper.m_sMetaLanguage));
         }
         #endregion
 

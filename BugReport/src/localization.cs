@@ -16,7 +16,7 @@ namespace BugReport
         /// Defaults to the reference language, so until something sets Language the texts match the
         /// built-in English table.
         /// </summary>
-        private static string m_sLanguage = "English";
+        private static string m_sLanguage = m_sMetaLanguage;
 
         // Language
         public static string Language { get { return m_sLanguage; } set { m_sLanguage = value; } }
