@@ -20,6 +20,7 @@ namespace CYREVIA.Tests
         static Process Setup(string sEnvironmentExtra = "")
         {
             H.UseLocalization("CYREVIALauncher");
+            CYREVIAInstallationRegistry.Init();
             string sData = H.NewDir("patchdata");
             Directory.CreateDirectory(Path.Combine(sData, "Client", "1.0.0.1", "Binaries"));
             File.Copy(Path.Combine(H.Out, "CYREVIAGame.exe"), Path.Combine(sData, "Client", "1.0.0.1", "Binaries", "CYREVIAGame.exe"));
